@@ -1,0 +1,33 @@
+using System;
+
+namespace TransferXENAXData.Transfer.States
+{
+    /// <summary>
+    /// Reconnects with the same checks as the base state but skips the ping delay and load-type
+    /// dispatch, always going on to bootloader detection.
+    /// </summary>
+    internal class ReOpenTcpConnection : OpenTCPConnectionState
+    {
+        public override void OnStateEnter()
+        {          
+            try
+            {
+                if (!tcp_open())
+                {
+                    Context.RaiseOnError(new TransferXENAXError(92));
+                    Context.SetState(new Closed());
+                    return;
+                }                
+            }
+            catch (Exception e)
+            {
+                Context.RaiseOnError(new TransferXENAXError(93, e.Message));
+                Context.SetState(new Closed());
+                return;
+            }
+            Context.SetState(new DetectBootloaderState());
+            
+        }
+    }
+
+}

@@ -1,0 +1,16 @@
+using System.IO.Ports;
+
+namespace TransferXENAXData.Transfer.States
+{
+    /// <summary>
+    /// Starts the ACK-driven application download directly, without opening a connection in this
+    /// state.
+    /// </summary>
+    internal class StartLoadApp48 : BaseState
+    {
+        public override void OnStart()
+        {
+            Context.SetState(new DownloadStateApp48());
+        }
+    }
+}

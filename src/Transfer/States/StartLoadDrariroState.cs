@@ -1,0 +1,24 @@
+using System.Net.Sockets;
+using System.IO.Ports;
+
+
+
+namespace TransferXENAXData.Transfer.States
+{
+    internal class StartLoadDrariroState : BaseState
+    {
+        public override void OnStart()
+        {
+            // Over TCP, Drariro uses the application download path. The serial open state has no
+            // Drariro branch.
+            if (Context.UseTcpConnection)
+            {
+                Context.SetState(new OpenTCPConnectionState(BaseState.LoadTyp.Drariro));
+            }
+            else
+            {
+               Context.SetState(new OpenSerialConnectionState(BaseState.LoadTyp.Drariro));
+            }
+        }
+    }
+}
