@@ -588,7 +588,7 @@ namespace TransferXENAXData.Transfer
             // reported as an error and leaves WasStarted false, so Start can be called again.
             if (data == null || data[0] == null)
             {
-                RaiseOnError(new TransferXENAXError((int)TransferXENAXErrorCode.StatDataIsNull95));
+                RaiseOnError(new TransferXENAXError(95));
             }
             else 
             { 

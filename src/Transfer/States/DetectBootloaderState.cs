@@ -59,14 +59,14 @@ namespace TransferXENAXData.Transfer.States
                 }
                 else
                 {
-                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXErrorCode.StateFailed86));
+                    Context.RaiseOnError(new TransferXENAXError(86));
                     Context.SetState(new Closed());
                 }
             }
             else if (cmd[cmd.Length - 1].Equals('8'))
                 Context.SetState(new DownloadStateFW75());
             else
-                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXErrorCode.StateFailed85)); //DetectBootloaderStatus failed       
+                Context.RaiseOnError(new TransferXENAXError(85)); //DetectBootloaderStatus failed       
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace TransferXENAXData.Transfer.States
 
             if (timer.IsTimeout()) {
 
-                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXErrorCode.StateTimeout96));
+                Context.RaiseOnError(new TransferXENAXError(96));
                 Context.SetState(new Closed());
             }
         }

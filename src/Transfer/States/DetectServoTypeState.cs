@@ -67,7 +67,7 @@ namespace TransferXENAXData.Transfer.States
                             }
                             else
                             {
-                                Context.RaiseOnError(new TransferXENAXError(TransferXENAXError.Value.WrongServo));
+                                Context.RaiseOnError(new TransferXENAXError(86));
                                 Context.SetState(new Closed());
                             }
                         }
@@ -95,14 +95,14 @@ namespace TransferXENAXData.Transfer.States
                         }
                         else
                         {
-                            Context.RaiseOnError(new TransferXENAXError(TransferXENAXError.Value.UnknownService));
+                            Context.RaiseOnError(new TransferXENAXError(85));
                             Context.SetState(new Closed());
                         }
                     }
                     else
                     {
                         // A reply with fewer than two non-empty lines is treated as no response.
-                        Context.RaiseOnError(new TransferXENAXError(TransferXENAXError.Value.NoCOMresponse));
+                        Context.RaiseOnError(new TransferXENAXError(89));
                         Context.SetState(new Closed());
                     }
                     break;
@@ -114,7 +114,7 @@ namespace TransferXENAXData.Transfer.States
             // Fires only if no branch above stopped the timer within 5 s.
             if (timer.IsTimeout())
             {
-                Context.RaiseOnError(new TransferXENAXError(TransferXENAXError.Value.ConnectionTimeout));
+                Context.RaiseOnError(new TransferXENAXError(96));
                 Context.SetState(new Closed());
             }
         }

@@ -27,7 +27,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (global::System.IO.IOException ex)
             {
-                int code = (int)TransferXENAXError.Value.ConnectionLost;
+                int code = 91;
                 string message;
                 if (ex.InnerException is global::System.Net.Sockets.SocketException)
                 {

@@ -93,7 +93,7 @@ namespace TransferXENAXData.Transfer.States
                     {
                         if (!Int32.TryParse(cmd.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out code))
                         {
-                            Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.Value.WebException));
+                            Context.RaiseOnError(new TransferXENAXError(90));
                         }
                         else
                         {
@@ -103,7 +103,7 @@ namespace TransferXENAXData.Transfer.States
                     }
                     else
                     {
-                        Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.Value.UnknownAnswer));
+                        Context.RaiseOnError(new TransferXENAXError(98));
                         Context.SetState(new Closed());
                     }
                     break;

@@ -61,7 +61,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (WebException wex)
             {
-                Context.RaiseOnError(new TransferXENAXError(TransferXENAXError.Value.WebException, wex.Message));
+                Context.RaiseOnError(new TransferXENAXError(90, wex.Message));
                 Context.SetState(new Closed());
                 return false;
             }
@@ -126,7 +126,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (WebException wex)
             {
-                Context.RaiseOnError(new TransferXENAXError(TransferXENAXError.Value.WebException, wex.Message));
+                Context.RaiseOnError(new TransferXENAXError(90, wex.Message));
                 Context.SetState(new Closed());
                 return false;
             }
@@ -410,7 +410,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (global::System.IO.IOException ex)
             {
-                int code = (int)TransferXENAXError.Value.ConnectionLost;
+                int code = 91;
                 string message;
                 if (ex.InnerException is global::System.Net.Sockets.SocketException)
                 {
