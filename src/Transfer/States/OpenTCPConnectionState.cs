@@ -105,7 +105,9 @@ namespace TransferXENAXData.Transfer.States
                     Context.ConnectionStream = Context.TcpConnection.GetStream ();
                     // Writes that block longer than 5 s throw instead of hanging.
                     Context.ConnectionStream.WriteTimeout = 5000 ;
-                    Context.TcpConnection.Client.IOControl(IOControlCode.KeepAliveValues, keepAlive, null) ;
+                    Context.TcpConnection.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, BitConverter.ToInt32(keepAlive, 0) != 0);
+                    Context.TcpConnection.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, BitConverter.ToInt32(keepAlive, 4) / 1000);
+                    Context.TcpConnection.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, BitConverter.ToInt32(keepAlive, 8) / 1000);
                 }
                 else 
                 {
