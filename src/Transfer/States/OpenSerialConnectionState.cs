@@ -26,13 +26,13 @@ namespace TransferXENAXData.Transfer.States
                 Context.SetState(new Closed());
                 return;
             }
-            // Drariro, GetApplication and Reset have no branch here. For those the state does not
-            // change after the port opens.
+            // GetApplication and Reset have no branch here. For those the state does not change
+            // after the port opens.
             if (LoadTyp.Firmware == loadtyp)
             {
                 Context.SetState(new DetectBootloaderState());
             }
-            else if (LoadTyp.Applikation == loadtyp || LoadTyp.SMU == loadtyp)
+            else if (LoadTyp.Applikation == loadtyp || LoadTyp.SMU == loadtyp || LoadTyp.Drariro == loadtyp)
             {
                 Context.SetState(new DownloadStateFromApp());
             }

@@ -9,8 +9,7 @@ namespace TransferXENAXData.Transfer.States
     {
         public override void OnStart()
         {
-            // Over TCP, Drariro uses the application download path. The serial open state has no
-            // Drariro branch.
+            // On both transports, Drariro uses the application download path.
             if (Context.UseTcpConnection)
             {
                 Context.SetState(new OpenTCPConnectionState(BaseState.LoadTyp.Drariro));
