@@ -123,8 +123,8 @@ namespace TransferXENAXData
                                          "Unknown Platform", // 85
                                          "Load Over Serial not supported", // 86
                                          "Serial Port Exception", // 87
-                                         "Wrong State",
                                          "reserved",
+                                         "Wrong State", // 89
                                          "Parse string Error", // 90
                                          "Send Data Error", // 91
                                          "Socket open failed", // 92

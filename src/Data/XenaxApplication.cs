@@ -87,11 +87,10 @@ namespace TransferXENAXData.Data
 
                 using (StreamWriter streamWriter = new StreamWriter(filePath))
                 {
-                    foreach (string item in Application)
+                    for (int i = 0; i < Application.Count; i++)
                     {
-                        // Compares by value, so an earlier line equal to the last one is also
-                        // written without a newline.
-                        if (item != Application.Last())
+                        string item = Application[i];
+                        if (i != Application.Count - 1)
                             streamWriter.WriteLine(item);
                         else
                             streamWriter.Write(item);

@@ -15,9 +15,7 @@ namespace TransferXENAXData.Transfer.States
         private int rebootTimeout = 2000;
         public override void OnStateEnter()
         {
-            // rebootTimeout is in milliseconds but is used here as seconds, so the timer runs 4000
-            // s.
-            timer = new SimpleTimer (TimeSpan.FromSeconds(2 * rebootTimeout));
+            timer = new SimpleTimer (TimeSpan.FromMilliseconds(2 * rebootTimeout));
             
             Context.SendCmd(Context.StartCmd);
             Context.GetResponse();
