@@ -49,7 +49,6 @@ namespace XenaxStandIn
         private volatile bool bootloader;
         private DateTime rebootUntil;
         private volatile bool stopped;
-        private int openConnections;
         private TcpListener tcp;
         private HttpListener http;
         private int ptyMaster = -1;
@@ -59,7 +58,6 @@ namespace XenaxStandIn
         public string ServoType { get; }
         public int BusModuleId { get; }
         public int Boots { get; private set; }
-        public int OpenConnections => openConnections;
         public int TcpPort => ((IPEndPoint)tcp.LocalEndpoint).Port;
         /// <summary>
         /// Firmware files received whole, one list of S-record lines each.
@@ -142,12 +140,10 @@ namespace XenaxStandIn
                     }
                     Run(() =>
                     {
-                        Interlocked.Increment(ref openConnections);
                         using (client)
                         {
                             Serve(client.GetStream(), true);
                         }
-                        Interlocked.Decrement(ref openConnections);
                     });
                 }
             });
