@@ -43,7 +43,7 @@ namespace XenaxStandIn
 
         private readonly object sync = new object();
         private readonly Dictionary<int, string> areas = new Dictionary<int, string>();
-        private readonly List<Thread> threads = new List<Thread>();
+        private Thread serialReader;
         private string programLong = "";
         private string programShort = "";
         private volatile bool bootloader;
@@ -171,7 +171,7 @@ namespace XenaxStandIn
             File.Delete(linkPath);
             File.CreateSymbolicLink(linkPath, slave);
             ptyLink = linkPath;
-            Run(() => Serve(new PtyStream(this), false));
+            serialReader = Run(() => Serve(new PtyStream(this), false));
         }
 
         public void StartHttp(string address)
@@ -209,14 +209,11 @@ namespace XenaxStandIn
             });
         }
 
-        private void Run(ThreadStart work)
+        private static Thread Run(ThreadStart work)
         {
             Thread thread = new Thread(work) { IsBackground = true };
-            lock (threads)
-            {
-                threads.Add(thread);
-            }
             thread.Start();
+            return thread;
         }
 
         /// <summary>
@@ -502,17 +499,10 @@ namespace XenaxStandIn
             stopped = true;
             tcp?.Stop();
             http?.Close();
-            Thread[] running;
-            lock (threads)
-            {
-                running = threads.ToArray();
-            }
             if (ptyMaster >= 0)
             {
-                foreach (Thread thread in running)
-                {
-                    thread.Join(1000);
-                }
+                // The reader polls every 100 ms and ends once it sees stopped.
+                serialReader.Join(1000);
                 close(ptyMaster);
                 close(ptySlave);
                 File.Delete(ptyLink);
