@@ -89,6 +89,7 @@ namespace TransferXENAXData.Tests
             records[0] = "WAIT00003e80000064";
             records[1] = "MOVE00013880102050";
             records[50] = "JUMP00000010000000";
+            records[181] = "WAIT00001f40000000";
             return "{\"bit_0\":{\"setup\":{\"motor_type\":" + motorType + ",\"pole_pairs\":4,\"max_current\":3000},\"home\":{\"home_mode\":1,\"home_offset\":-250,\"home_speed\":2000},\"motion\":{\"max_speed\":50000,\"max_accel\":100000,\"jerk_time\":20}},"
                 + "\"bit_1\":{\"index_list\":[{\"nbr\":1,\"accel\":10000,\"speed\":20000,\"dist\":5000,\"abs_rel\":0},{\"nbr\":2,\"accel\":8000,\"speed\":15000,\"dist\":-5000,\"abs_rel\":1}]},"
                 + "\"bit_2\":{\"input_function_list\":[{\"code\":\"REF\",\"parameter\":0,\"b1\":1,\"b0\":0},{\"code\":\"STOP\",\"parameter\":2,\"b1\":0,\"b0\":1}],\"output_function_list\":[{\"code\":\"RDY\",\"parameter\":0,\"b1\":0,\"b0\":1}]},"

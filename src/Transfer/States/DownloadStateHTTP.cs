@@ -315,18 +315,18 @@ namespace TransferXENAXData.Transfer.States
             string[] vals = { "    ", "000000", "00", "00", "0", "000" };
             int ZielProg = ProgrammNr;
             int ZielZeile = LineNr;
-            if (progData.Contains(@"program_nbr"":" + ZielProg))
+            if (progData.Contains(@"program_nbr"":" + ZielProg + ","))
             {
-                // Takes the first occurrence of the program key and cuts at the first occurrence
-                // of the next program number.
-                progData = progData.Remove(0, progData.IndexOf(@"program_nbr"":" + ZielProg));
-                if (progData.Contains(@"program_nbr"":" + (ZielProg + 1)))
-                    progData = progData.Remove(progData.IndexOf(@"program_nbr"":" + (ZielProg + 1)));
-                if (progData.Contains(@"line_nbr"":" + ZielZeile))
+                // Takes the program key with the comma after its number and cuts where the next
+                // program_nbr begins, whatever its number.
+                progData = progData.Remove(0, progData.IndexOf(@"program_nbr"":" + ZielProg + ","));
+                if (progData.IndexOf("program_nbr", 1) > 0)
+                    progData = progData.Remove(progData.IndexOf("program_nbr", 1));
+                if (progData.Contains(@"line_nbr"":" + ZielZeile + ","))
                 {
-                    if (progData.Contains(@"line_nbr"":" + (ZielZeile + 1)))
-                        progData = progData.Remove(progData.IndexOf(@"line_nbr"":" + (ZielZeile + 1)) - 4);
-                    progData = progData.Remove(0, progData.IndexOf(@"line_nbr"":" + ZielZeile));
+                    if (progData.Contains(@"line_nbr"":" + (ZielZeile + 1) + ","))
+                        progData = progData.Remove(progData.IndexOf(@"line_nbr"":" + (ZielZeile + 1) + ",") - 4);
+                    progData = progData.Remove(0, progData.IndexOf(@"line_nbr"":" + ZielZeile + ","));
                     progData = progData.Replace(@"""", ""); progData = progData.Replace("}", ""); progData = progData.Replace("]", "");
                     string[] Zeile = progData.Split(',');
                     // The first field is the line_nbr itself.
