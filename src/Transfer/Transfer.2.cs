@@ -610,7 +610,6 @@ namespace TransferXENAXData.Transfer
         private void ReceiveCallback(IAsyncResult result)
         {
             char nextChar;
-            int readValue;
 
             char endChar = '>';
             int bytesRead = 0;
@@ -618,6 +617,10 @@ namespace TransferXENAXData.Transfer
             try
             {
                 bytesRead = this.ConnectionStream.EndRead(result);
+                if (bytesRead == 0)
+                {
+                    throw new System.IO.EndOfStreamException();
+                }
                 nextChar = Convert.ToChar(this.readBuffer[0]);
 
                 // The first byte chooses the response length: T reads 7 more bytes, A 2, F 3 and S
@@ -637,10 +640,10 @@ namespace TransferXENAXData.Transfer
                         // one if index 5 is '7', so these responses are 9 or 10 characters long.
                         if (this.cmdResponse[4].Equals('i'))
                         {
-                            this.cmdResponse += Convert.ToChar(this.ConnectionStream.ReadByte());
+                            this.cmdResponse += this.ReadChar();
                             if (this.cmdResponse[5].Equals('7'))
                             {
-                                this.cmdResponse += Convert.ToChar(this.ConnectionStream.ReadByte());
+                                this.cmdResponse += this.ReadChar();
                             }
                         }
 
@@ -703,9 +706,7 @@ namespace TransferXENAXData.Transfer
                             // 000      \r\n>\r\n>
                             while (!this.cmdResponse.Contains(">\r\n"))
                             {
-                                // ReadByte returns -1 at end of stream, and Convert.ToChar then
-                                // throws OverflowException, which is not caught here.
-                                this.cmdResponse += Convert.ToChar(this.ConnectionStream.ReadByte());
+                                this.cmdResponse += this.ReadChar();
                                 if (this.cmdResponse.Contains("?"))
                                 {
                                     break;
@@ -753,8 +754,7 @@ namespace TransferXENAXData.Transfer
                 while (!nextChar.Equals(endChar))
                 {
                     this.cmdResponse += nextChar;
-                    readValue = this.ConnectionStream.ReadByte();
-                    nextChar = Convert.ToChar(readValue);
+                    nextChar = this.ReadChar();
                 }
 
                 this.cmdResponse += nextChar;
@@ -768,6 +768,20 @@ namespace TransferXENAXData.Transfer
             catch (ObjectDisposedException)
             {
             }
+        }
+
+        /// <summary>
+        /// Reads one character of a response; the end of the stream, where ReadByte gives -1,
+        /// throws.
+        /// </summary>
+        private char ReadChar()
+        {
+            int readValue = this.ConnectionStream.ReadByte();
+            if (readValue < 0)
+            {
+                throw new System.IO.EndOfStreamException();
+            }
+            return Convert.ToChar(readValue);
         }
 
         /// <summary>

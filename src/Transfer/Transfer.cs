@@ -323,13 +323,16 @@ namespace TransferXENAXData.Transfer
         private void ReceiveCallback(IAsyncResult result)
         {
             char c;
-            int ret;
 
             char untilTest = '>';
             int num = 0;
             try
             {
                 num = ConnectionStream.EndRead(result);
+                if (num == 0)
+                {
+                    throw new EndOfStreamException();
+                }
 
                 // The first character selects the reply format. Each branch that matches reads a
                 // fixed number of further bytes, hands the text to the state and returns at once.
@@ -340,7 +343,7 @@ namespace TransferXENAXData.Transfer
 
                 if (c.Equals('T'))
                 {//There is just one character that has to be received
-                    if (ConnectionStream.Read(readBufferT, 0, 7) != 0)
+                    if (ConnectionStream.ReadAtLeast(readBufferT, 7, false) != 0)
                     {
                         cmdResponse += c;
                         cmdResponse += System.Text.Encoding.UTF8.GetString(readBufferT);
@@ -350,11 +353,11 @@ namespace TransferXENAXData.Transfer
                         // that.
                         if (cmdResponse[4].Equals('i'))
                         { // UMB trans with one data value
-                            cmdResponse += Convert.ToChar(ConnectionStream.ReadByte());
+                            cmdResponse += ReadChar();
 
                             if (cmdResponse[5].Equals('7'))
                             { // data value with right format [01..FF]
-                                cmdResponse += Convert.ToChar(ConnectionStream.ReadByte());
+                                cmdResponse += ReadChar();
                             }
                         }
                         state.OnCommand(cmdResponse);
@@ -364,7 +367,7 @@ namespace TransferXENAXData.Transfer
                 }
                 else if (c.Equals('A'))
                 {
-                    if (ConnectionStream.Read(readBufferACK, 0, 2) != 0)
+                    if (ConnectionStream.ReadAtLeast(readBufferACK, 2, false) != 0)
                     {
                         cmdResponse += c;
                         cmdResponse += System.Text.Encoding.UTF8.GetString(readBufferACK);
@@ -376,7 +379,7 @@ namespace TransferXENAXData.Transfer
                 }
                 else if (c.Equals('F'))
                 {//Checkum ok
-                    if (ConnectionStream.Read(readBufferF, 0, 3) != 0)
+                    if (ConnectionStream.ReadAtLeast(readBufferF, 3, false) != 0)
                     {
                         cmdResponse += c;
                         cmdResponse += System.Text.Encoding.UTF8.GetString(readBufferF);
@@ -388,7 +391,7 @@ namespace TransferXENAXData.Transfer
                 }
                 else if (c.Equals('S'))
                 {//SMU loading completed
-                    if (ConnectionStream.Read(readBufferS, 0, 8) != 0)
+                    if (ConnectionStream.ReadAtLeast(readBufferS, 8, false) != 0)
                     {
                         cmdResponse += c;
                         cmdResponse += System.Text.Encoding.UTF8.GetString(readBufferS);
@@ -400,7 +403,7 @@ namespace TransferXENAXData.Transfer
 
                 if (c.Equals('L'))
                 { //Load Commands which end with a LBUS> or LSMU> / LSIG> / LPRO> / LAPP> (?\r\nERROR)
-                    if (ConnectionStream.Read(readBufferL, 0, 3) != 0)
+                    if (ConnectionStream.ReadAtLeast(readBufferL, 3, false) != 0)
                     {
                         cmdResponse += c;
 
@@ -413,7 +416,7 @@ namespace TransferXENAXData.Transfer
                             // contains ">\r\n", stopping early as soon as a '?' appears.
                             while (!cmdResponse.Contains(">\r\n"))
                             {   //ACK received, now read until LOAD> (echo/echo/Load\r\n> structure)
-                                cmdResponse += Convert.ToChar(ConnectionStream.ReadByte());
+                                cmdResponse += ReadChar();
 
                                 if (cmdResponse.Contains("?"))
                                 {
@@ -428,7 +431,7 @@ namespace TransferXENAXData.Transfer
 
                 if (c.Equals('R'))
                 { //Reset command which is answered with RESO
-                    if (ConnectionStream.Read(readBufferL, 0, 3) != 0)
+                    if (ConnectionStream.ReadAtLeast(readBufferL, 3, false) != 0)
                     {
                         cmdResponse += c;
 
@@ -458,11 +461,17 @@ namespace TransferXENAXData.Transfer
 
                 // Fallback for every reply not dispatched above: bytes are read one at a time
                 // until '>', which is kept at the end of the text passed to OnCommand.
+                // An 'L' or 'R' reply that matched no command already holds its first four
+                // characters, so the loop goes on from the last of them.
+                if (cmdResponse.Length > 0)
+                {
+                    c = cmdResponse[cmdResponse.Length - 1];
+                    cmdResponse = cmdResponse.Remove(cmdResponse.Length - 1);
+                }
                 while (!c.Equals(untilTest))
                 {  // Character has not arrived completely
                     cmdResponse += c;
-                    ret = ConnectionStream.ReadByte();
-                    c = Convert.ToChar(ret);
+                    c = ReadChar();
                 }
 
                 cmdResponse += c;
@@ -478,6 +487,19 @@ namespace TransferXENAXData.Transfer
             { // do nothing - this can happend if connection is intentionally closed - because it is too slow.
 
             }
+        }
+
+        /// <summary>
+        /// Reads one character of a reply; the end of the stream, where ReadByte gives -1, throws.
+        /// </summary>
+        internal char ReadChar()
+        {
+            int ret = ConnectionStream.ReadByte();
+            if (ret < 0)
+            {
+                throw new EndOfStreamException();
+            }
+            return Convert.ToChar(ret);
         }
 
         /// <summary>
@@ -527,7 +549,7 @@ namespace TransferXENAXData.Transfer
             //Old Version only works with Firmware load or line count = 8
             if(StartCmd == "RESO")
                 RaiseOnFinished();
-            else if (AllFiles != null && AllFiles[0] != null && AllFiles[0][0] == "n/a")
+            else if (AllFiles != null && AllFiles[0] != null && AllFiles[0].Count > 0 && AllFiles[0][0] == "n/a")
                 RaiseOnFinished();
             
             // Recorded even when the error was held back, so the filter always compares against
@@ -653,10 +675,15 @@ namespace TransferXENAXData.Transfer
                                 tempSr.Read(new byte[1024 * 4], 0, 1024 * 4);
                         }
                         // An ObjectDisposedException is ignored because the stream may already
-                        // have been closed, for example by Close_TCP.
+                        // have been closed, for example by Close_TCP; an IOException from a broken
+                        // connection too, so the connections below are still closed.
                         ConnectionStream.Close();
                     }
                     catch (System.ObjectDisposedException)
+                    {
+                        // do nothing
+                    }
+                    catch (IOException)
                     {
                         // do nothing
                     }

@@ -296,7 +296,7 @@ namespace XenaxStandIn
                             Write(stream, token + "\r\nReady\r\n>\r\n");
                             break;
                         case "SAPP":
-                            Write(stream, "SAPP\r\n");
+                            Write(stream, "SAPP\r\n>\r\n");
                             break;
                         case "\a":
                             // Sent after SAPP: the listing follows the prompt.
@@ -421,7 +421,12 @@ namespace XenaxStandIn
         /// </summary>
         private string AnswerHttp(HttpListenerRequest request)
         {
-            int id = Convert.ToInt32(request.QueryString["data_id"].Replace("0x", ""), 16);
+            string dataId = request.QueryString["data_id"];
+            if (!dataId.StartsWith("0x"))
+            {
+                throw new ArgumentException("data_id is 0x and hex digits: " + dataId);
+            }
+            int id = Convert.ToInt32(dataId.Substring(2), 16);
             if (request.HttpMethod == "POST")
             {
                 using (StreamReader reader = new StreamReader(request.InputStream))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using TransferXENAXData;
 using XenaxStandIn;
 using Xunit;
@@ -47,7 +48,7 @@ namespace TransferXENAXData.Tests
         }
 
         [Fact]
-        public void AnUnknownServoTypeIsRefused()
+        public async Task AnUnknownServoTypeIsRefused()
         {
             using (StandInController controller = new StandInController("Xvi 99V9", 1))
             {
@@ -58,6 +59,49 @@ namespace TransferXENAXData.Tests
                 Assert.Equal("85 - Unknown Platform", Assert.Single(outcome.Errors).ToString());
                 Assert.False(outcome.Finished);
             }
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task<string> bootloader = Run.Peer(listener, s =>
+            {
+                Run.Command(s);
+                Run.Reply(s, "T:Xvi99V9");
+                return new StreamReader(s).ReadToEnd();
+            });
+
+            Outcome firmware = Run.Transfer(new TransferXENAX("127.0.0.1", Port(listener)).LoadFirmware(), new List<List<string>> { Run.SRecords(3) });
+
+            Assert.Equal("85 - Unknown Platform", Assert.Single(firmware.Errors).ToString());
+            Assert.Equal("", await bootloader);
+            listener.Stop();
+        }
+
+        [Fact]
+        public void AControllerThatClosesTheConnectionEndsTheTransfer()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TransferXENAX xenax = new TransferXENAX("127.0.0.1", Port(listener));
+
+            Run.Peer(listener, s => Run.Command(s));
+            Outcome beforeReply = Run.Transfer(xenax.LoadSMU(), new List<List<string>> { Run.SRecords(3) });
+            Run.Peer(listener, s => { Run.Reply(s, Run.Command(s) + "\r\nRea"); return ""; });
+            Outcome inReply = Run.Transfer(xenax.LoadSMU(), new List<List<string>> { Run.SRecords(3) });
+            Run.Peer(listener, s =>
+            {
+                Run.Reply(s, Run.Command(s) + "\r\n>\r\n");
+                Run.Command(s);
+                Run.Reply(s, ">IL\r\nP1 L1");
+                return "";
+            });
+            Outcome inListing = Run.Transfer(xenax.GetApplication(), new List<List<string>> { new List<string>() });
+
+            foreach (Outcome outcome in new[] { beforeReply, inReply, inListing })
+            {
+                Assert.Equal(94, Assert.Single(outcome.Errors).ErrorCode);
+                Assert.False(outcome.Finished);
+            }
+            listener.Stop();
         }
 
         [Fact]

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using TransferXENAXData;
 using XenaxStandIn;
 using Xunit;
@@ -43,6 +46,25 @@ namespace TransferXENAXData.Tests
                 Assert.Equal("Wrong Checksum", error.ErrorMessage);
                 Assert.False(controller.Received.ContainsKey("LSMU"));
             }
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Run.Peer(listener, s =>
+            {
+                Run.Reply(s, Run.Command(s) + "\r\nReady\r\n>\r\n");
+                while (!Run.Command(s).StartsWith("S9"))
+                {
+                }
+                Run.Reply(s, "F:");
+                Thread.Sleep(300);
+                Run.Reply(s, "04");
+                return "";
+            });
+
+            Outcome split = Run.Transfer(new TransferXENAX("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port).LoadSMU(), new List<List<string>> { Run.SRecords(5) });
+
+            Assert.Equal("4 - Wrong Checksum", Assert.Single(split.Errors).ToString());
+            listener.Stop();
         }
     }
 }

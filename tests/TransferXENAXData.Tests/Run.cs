@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using TransferXENAXData;
 using Xunit;
 
@@ -61,6 +65,48 @@ namespace TransferXENAXData.Tests
         {
             byte[] bytes = new byte[] { (byte)(data.Length + 3), (byte)(address >> 8), (byte)address }.Concat(data).ToArray();
             return "S" + type + Convert.ToHexString(bytes) + (0xFF - bytes.Sum(b => b) & 0xFF).ToString("X2");
+        }
+
+        /// <summary>
+        /// The test plays the controller on the next connection the library opens to listener;
+        /// play's result, or its exception, comes back when the connection is closed.
+        /// </summary>
+        public static Task<string> Peer(TcpListener listener, Func<Stream, string> play)
+        {
+            return Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    client.ReceiveTimeout = 5000;
+                    return play(client.GetStream());
+                }
+            });
+        }
+
+        /// <summary>
+        /// What the library sends up to the next CR, without the LF that may lead it.
+        /// </summary>
+        public static string Command(Stream stream)
+        {
+            StringBuilder command = new StringBuilder();
+            for (int b = stream.ReadByte(); b != '\r'; b = stream.ReadByte())
+            {
+                if (b < 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                if (b != '\n')
+                {
+                    command.Append((char)b);
+                }
+            }
+            return command.ToString();
+        }
+
+        public static void Reply(Stream stream, string text)
+        {
+            stream.Write(Encoding.ASCII.GetBytes(text));
+            stream.Flush();
         }
 
         public static ITransfer Job(TransferXENAX xenax, string job)

@@ -46,6 +46,11 @@ namespace TransferXENAXData.Transfer.States
             {
                 Context.SetState(new DownloadStateFW75());
             }
+            else
+            {
+                Context.RaiseOnError(new TransferXENAXError(85));
+                Context.SetState(new Closed());
+            }
         }
 
 		public override void OnTimer()

@@ -66,7 +66,10 @@ namespace TransferXENAXData.Transfer.States
             else if (cmd[cmd.Length - 1].Equals('8'))
                 Context.SetState(new DownloadStateFW75());
             else
+            {
                 Context.RaiseOnError(new TransferXENAXError(85)); //DetectBootloaderStatus failed       
+                Context.SetState(new Closed());
+            }
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace TransferXENAXData.Transfer.States
 
             try
             {
-                HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                using HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 Stream receiveStream = httpResponse.GetResponseStream();
                 StreamReader readStream = new StreamReader(receiveStream);
                 string Response = readStream.ReadToEnd();
@@ -101,16 +101,15 @@ namespace TransferXENAXData.Transfer.States
             httpWebRequest.Accept = "*/*";
             httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             httpWebRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64; rv:51.0) Gecko/20100101 Firefox/51.0";
-            // The body is written before GetResponse, and errors while writing are not caught by
-            // the try below.
-            using (StreamWriter writer = new System.IO.StreamWriter(httpWebRequest.GetRequestStream()))
-            {
-                writer.Write(Data);
-                writer.Flush();
-                writer.Close();
-            }
+            // The body is written before GetResponse.
             try
             {
+                using (StreamWriter writer = new System.IO.StreamWriter(httpWebRequest.GetRequestStream()))
+                {
+                    writer.Write(Data);
+                    writer.Flush();
+                    writer.Close();
+                }
                 HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
@@ -342,12 +341,12 @@ namespace TransferXENAXData.Transfer.States
         protected string getHttpData(string IPXenax, HttpData dataID)
         {
             Random ran = new Random();
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("http://" + IPXenax + "/get_xenax_data.cgi?data_id=" + dataID.ToString("X") + "&xenax_cmd=$&random_id=0.712743183437" + ran.Next(10000));
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create("http://" + IPXenax + "/get_xenax_data.cgi?data_id=0x" + ((int)dataID).ToString("X") + "&xenax_cmd=$&random_id=0.712743183437" + ran.Next(10000));
             httpWebRequest.ContentType = "text/plain";
             httpWebRequest.Method = "GET";
             httpWebRequest.UserAgent = "User-Agent: Mozilla/5.0 (Windows NT 6.1; WOW64; rv:51.0) Gecko/20100101 Firefox/51.0\r\n";
             httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip;
-            HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            using HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             Stream receiveStream = httpResponse.GetResponseStream();
             StreamReader readStream = new StreamReader(receiveStream);
             return readStream.ReadToEnd();  

@@ -32,7 +32,7 @@ namespace TransferXENAXData.Transfer.States
 
         /// <summary>
         /// Sends the RESO command through the data_id 0x8000 command channel and reports whether
-        /// the reply echoes it. A reply that begins with RESO gives index 0 and so counts as false.
+        /// the reply echoes it.
         /// </summary>
         protected bool makeRESO(string IPXenax)
         {
@@ -47,10 +47,10 @@ namespace TransferXENAXData.Transfer.States
             try
             {
                 
-                HttpWebResponse myHttpWebResponse = (HttpWebResponse)req.GetResponse();
+                using HttpWebResponse myHttpWebResponse = (HttpWebResponse)req.GetResponse();
                 Stream stream = myHttpWebResponse.GetResponseStream();
                 StreamReader sr = new StreamReader(stream);
-                if(sr.ReadToEnd().IndexOf("RESO") > 0)
+                if(sr.ReadToEnd().IndexOf("RESO") >= 0)
                 { 
                     return true;
                 }
@@ -86,15 +86,20 @@ namespace TransferXENAXData.Transfer.States
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             req.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64; rv:51.0) Gecko/20100101 Firefox/51.0";
 
-            // The request stream is opened before the try blocks, so a failure there is not turned
-            // into a TransferXENAXError by this method.
-            StreamWriter myWriter = new StreamWriter(req.GetRequestStream());
+            StreamWriter myWriter = null;
 
             try
             {
+                myWriter = new StreamWriter(req.GetRequestStream());
                 myWriter.Write(Data);
                 myWriter.Flush();
                 myWriter.Close();
+            }
+            catch (WebException wex)
+            {
+                Context.RaiseOnError(new TransferXENAXError(90, wex.Message));
+                Context.SetState(new Closed());
+                return false;
             }
             finally
             {
@@ -363,9 +368,8 @@ namespace TransferXENAXData.Transfer.States
             Random rand = new Random();
 
             string rand_id = rand.Next(10000).ToString();
-            // Enum ToString("X") gives eight hex digits with no 0x prefix, e.g. 00000E3F for
-            // ProgramData.
-            string url = "http://" + IPXenax + "/get_xenax_data.cgi?data_id=" + dataID.ToString("X") + "&xenax_cmd=$&random_id=0.712743183437" + rand_id;
+            // The data_id is written as in the other requests, e.g. 0xE3F for ProgramData.
+            string url = "http://" + IPXenax + "/get_xenax_data.cgi?data_id=0x" + ((int)dataID).ToString("X") + "&xenax_cmd=$&random_id=0.712743183437" + rand_id;
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.ContentType = "text/plain";
@@ -374,7 +378,7 @@ namespace TransferXENAXData.Transfer.States
             req.AutomaticDecompression = DecompressionMethods.GZip;
 
             // There is no catch here, so a WebException reaches the caller.
-            HttpWebResponse myHttpWebResponse = (HttpWebResponse)req.GetResponse();
+            using HttpWebResponse myHttpWebResponse = (HttpWebResponse)req.GetResponse();
             Stream stream = myHttpWebResponse.GetResponseStream();
             StreamReader sr = new StreamReader(stream);
             return sr.ReadToEnd();

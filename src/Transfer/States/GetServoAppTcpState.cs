@@ -33,7 +33,8 @@ namespace TransferXENAXData.Transfer.States
             result.Add("");
             do
             {
-                // Blocks until the echo appears; this loop has no timeout.
+                // Blocks until the echo appears, or until OnTimer ends the wait after 5 s
+                // without a line.
                 result[0] = ReadLineFromConnectionStream(); //     read echo
             }
             while (result.First() != ">IL");
@@ -61,11 +62,21 @@ namespace TransferXENAXData.Transfer.States
 
             while (!result.EndsWith("\r\n"))
             {
-                result = result + (char)Context.ConnectionStream.ReadByte();
+                result = result + Context.ReadChar();
             }
             result = result.Remove(result.Length - 2, 2);
+            timer.Restart();
 
             return result;
+        }
+
+        public override void OnTimer()
+        {
+            if (timer.IsTimeout())
+            {
+                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.SetState(new Closed());
+            }
         }
     }
 }
