@@ -201,11 +201,19 @@ namespace TransferXENAXData.Data
         }
 
         /// <summary>
-        /// Fills every section in turn. Keys are not cleared first, so a second call adds more
-        /// entries to the lists.
+        /// Fills every section in turn; the lists are cleared first, so a second call replaces
+        /// what the first one read.
         /// </summary>
         public override void parseData(string fromXenax)
         {
+            inputFunctionList.Clear();
+            outputFunctionList.Clear();
+            profileList.Clear();
+            indexList.Clear();
+            programList.Clear();
+            driveIForceList.Clear();
+            sectorIForceList.Clear();
+
             //Find progmapping
             progmapping = GetIntAfterKey(fromXenax, "\"progmapping\"");
 
@@ -353,9 +361,10 @@ namespace TransferXENAXData.Data
             {
                 //trim line of processed data
                 driveIForceString = GetStringAfter(driveIForceString, "\"nbr\"", 1);
-                // The drive list ends where the sector list begins. The position is found by
-                // searching for the remaining text inside the full input.
-                if (fromXenax.IndexOf(driveIForceString) >= fromXenax.IndexOf("\"sector_iforce_list\"")) break;
+                // Stops only when the drive list comes first and the scan has reached the sector
+                // list. The position is found by searching for the remaining text inside the full
+                // input.
+                if (fromXenax.IndexOf("\"drive_iforce_list\"") <= fromXenax.IndexOf("\"sector_iforce_list\"") && fromXenax.IndexOf(driveIForceString) >= fromXenax.IndexOf("\"sector_iforce_list\"")) break;
                 driveIForceList.Add(new Dictionary<string, int>());
                 driveIForceList[i]["nbr"] = GetIntAfterKey(driveIForceString, "\"nbr\"");
                 driveIForceList[i]["accel"] = GetIntAfterKey(driveIForceString, "\"accel\"");

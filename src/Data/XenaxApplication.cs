@@ -26,11 +26,11 @@ namespace TransferXENAXData.Data
             set => _fileName = value;
         }
 
-        public virtual void Save()
+        public virtual bool Save()
         {
             // Nothing is written while no file has been loaded or built, so an empty instance
-            // never creates an empty file.
-            if (Application != null) CreateFileWriteLines(FileName);
+            // never creates an empty file; that, and a file that can't be written, give false.
+            return Application != null && CreateFileWriteLines(FileName);
         }
 
         public virtual bool Load(string filePath)

@@ -28,12 +28,14 @@ namespace TransferXENAXData.Tests
             Assert.True(application.Load(file));
 
             application.FileName = file + ".saved";
-            application.Save();
+            Assert.True(application.Save());
             LegacyApplication saved = new LegacyApplication();
 
             Assert.True(saved.Load(application.FileName));
             Assert.Equal(new[] { "IL", "A 1", "B 2", "A 1" }, saved.Application);
             Assert.Equal("IL\nA 1\nB 2\nA 1\n", saved.ToString());
+            saved.FileName = Path.Combine(file + ".missing", "saved");
+            Assert.False(saved.Save());
             File.Delete(file);
             File.Delete(application.FileName);
         }
@@ -57,6 +59,13 @@ namespace TransferXENAXData.Tests
                 Assert.Contains(part, printed);
             }
             Assert.Equal(new List<string> { printed }, application.Application);
+
+            string json = Run.ControllerJson(2);
+            string drive = json.Substring(json.IndexOf("\"bit_10\""), json.IndexOf("\"bit_11\"") - json.IndexOf("\"bit_10\""));
+            JsonApplication sectorFirst = new JsonApplication();
+            sectorFirst.parseData(json.Replace(drive, "").Replace("\"bit_9\"", drive + "\"bit_9\""));
+            Assert.Contains("\"i_force\": 300", sectorFirst.ToString());
+            Assert.Contains("\"stc\": 2", sectorFirst.ToString());
         }
 
         [Fact]
