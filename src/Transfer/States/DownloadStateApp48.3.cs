@@ -36,7 +36,7 @@ namespace TransferXENAXData.Transfer.States
                 Thread.Sleep(Context.WaitBeforeStart);
                 Context.RaiseOnProgress(0);
                 string App = string.Join("", Context.AllLines);
-                // Flattens the pretty-printed JSON so the fixed offsets used in encryptPaket line
+                // Flattens the pretty-printed JSON so the fixed offsets used in cutSection line
                 // up.
                 App = App.Replace(",\n   ", ",").Replace("   ", "").Replace("\n", "");
                 App = App.Replace(": ", ":");
@@ -46,33 +46,33 @@ namespace TransferXENAXData.Transfer.States
                 string xenaxAddress = Context.TcpEndPoint.Address.ToString();
                 // Data IDs follow HttpData, for example 512 is CorrectionTable and 2048 is
                 // SectorIForce. A failed step stops here without calling RaiseOnFinished.
-                if (sendAppData(xenaxAddress, 1, encryptPaket("setup", true, App)))
+                if (sendAppData(xenaxAddress, 1, cutSection("setup", true, App)))
                 {
                     // Progress counts in ninths of the line count. Integer division gives, for 100
                     // lines, 11, 22, 33 and so on, and the last step reports the full count.
                     Context.RaiseOnProgress(Context.AllLines.Count / 9);
-                    if (sendAppData(xenaxAddress, 2, encryptPaket("index_list", false, App)))
+                    if (sendAppData(xenaxAddress, 2, cutSection("index_list", false, App)))
                     {
                         Context.RaiseOnProgress(Context.AllLines.Count / 9 * 2);
-                        if (sendAppData(xenaxAddress, 4, encryptPaket("input_function_list", true, App)))
+                        if (sendAppData(xenaxAddress, 4, cutSection("input_function_list", true, App)))
                         {
                             Context.RaiseOnProgress(Context.AllLines.Count / 9 * 3);
-                            if (sendAppData(xenaxAddress, 9, encryptPaket("program_long", false, App)))
+                            if (sendAppData(xenaxAddress, 9, cutSection("program_long", false, App)))
                             {
                                 Context.RaiseOnProgress(Context.AllLines.Count / 9 *4);
-                                if (sendAppData(xenaxAddress, 10, encryptPaket("program_short", false, App)))
+                                if (sendAppData(xenaxAddress, 10, cutSection("program_short", false, App)))
                                 {
                                     Context.RaiseOnProgress(Context.AllLines.Count / 9 * 5);
-                                    if (sendAppData(xenaxAddress, 16, encryptPaket("profile_list", false, App)))
+                                    if (sendAppData(xenaxAddress, 16, cutSection("profile_list", false, App)))
                                     {
                                         Context.RaiseOnProgress(Context.AllLines.Count / 9 * 6);
-                                        if (sendAppData(xenaxAddress, 512, encryptPaket("correction_table", false, App)))
+                                        if (sendAppData(xenaxAddress, 512, cutSection("correction_table", false, App)))
                                         {
                                             Context.RaiseOnProgress(Context.AllLines.Count / 9 * 7);
-                                            if (sendAppData(xenaxAddress, 1024, encryptPaket("drive_iforce_list", false, App)))
+                                            if (sendAppData(xenaxAddress, 1024, cutSection("drive_iforce_list", false, App)))
                                             {
                                                 Context.RaiseOnProgress(Context.AllLines.Count / 9 * 8);
-                                                if (sendAppData(xenaxAddress, 2048, encryptPaket("sector_iforce_list", false, App)))
+                                                if (sendAppData(xenaxAddress, 2048, cutSection("sector_iforce_list", false, App)))
                                                 {
                                                     Context.RaiseOnProgress(Context.AllLines.Count);
                                                     // The controller is reset only after every area has

@@ -38,7 +38,7 @@ namespace TransferXENAXData.Transfer.States
                 Context.RaiseOnProgress(0);
 
                 string Application = string.Join("", Context.AllLines);
-                // This compaction is needed because encryptPaket cuts with fixed offsets that
+                // This compaction is needed because cutSection cuts with fixed offsets that
                 // assume no spaces after colons and no line breaks.
                 Application = Application.Replace(",\n   ", ",").Replace("   ", "").Replace("\n", "");
                 Application = Application.Replace(": ", ":");
@@ -49,29 +49,29 @@ namespace TransferXENAXData.Transfer.States
 
                 // Sections are posted in document order; the data ids match the HttpData members
                 // SetupHomeMotion to SectorIForce, with the two program parts on 0x9 and 0xA.
-                if (!sendAppData(IPAddress, 0x1, encryptPaket("setup", true, Application))) return;
+                if (!sendAppData(IPAddress, 0x1, cutSection("setup", true, Application))) return;
                 // Progress steps are integer ninths: 100 lines give 11, 22, … 88 and finally 100.
                 Context.RaiseOnProgress((Context.AllLines.Count / 9));
-                if (!sendAppData(IPAddress, 0x2, encryptPaket("index_list", false, Application))) return;
+                if (!sendAppData(IPAddress, 0x2, cutSection("index_list", false, Application))) return;
                 Context.RaiseOnProgress((Context.AllLines.Count / 9) * 2);
                 // input_function_list is optional; when it is absent, its step (33 for 100 lines)
                 // is not reported.
                 if (Application.Contains("input_function_list"))
                 {
-                    if (!sendAppData(IPAddress, 0x4, encryptPaket("input_function_list", true, Application))) return;
+                    if (!sendAppData(IPAddress, 0x4, cutSection("input_function_list", true, Application))) return;
                     Context.RaiseOnProgress((Context.AllLines.Count / 9) * 3);
                 }
-                if (!sendAppData(IPAddress, 0x9, encryptPaket("program_long", false, Application))) return;
+                if (!sendAppData(IPAddress, 0x9, cutSection("program_long", false, Application))) return;
                 Context.RaiseOnProgress((Context.AllLines.Count / 9) * 4);
-                if (!sendAppData(IPAddress, 0xA, encryptPaket("program_short", false, Application))) return;
+                if (!sendAppData(IPAddress, 0xA, cutSection("program_short", false, Application))) return;
                 Context.RaiseOnProgress((Context.AllLines.Count / 9) * 5);
-                if (!sendAppData(IPAddress, 0x10, encryptPaket("profile_list", false, Application))) return;
+                if (!sendAppData(IPAddress, 0x10, cutSection("profile_list", false, Application))) return;
                 Context.RaiseOnProgress((Context.AllLines.Count / 9) * 6);
-                if (!sendAppData(IPAddress, 0x200, encryptPaket("correction_table", false, Application))) return;
+                if (!sendAppData(IPAddress, 0x200, cutSection("correction_table", false, Application))) return;
                 Context.RaiseOnProgress((Context.AllLines.Count / 9) * 7);
-                if (!sendAppData(IPAddress, 0x400, encryptPaket("drive_iforce_list", false, Application))) return;
+                if (!sendAppData(IPAddress, 0x400, cutSection("drive_iforce_list", false, Application))) return;
                 Context.RaiseOnProgress((Context.AllLines.Count / 9) * 8);
-                if (!sendAppData(IPAddress, 0x800, encryptPaket("sector_iforce_list", false, Application))) return;
+                if (!sendAppData(IPAddress, 0x800, cutSection("sector_iforce_list", false, Application))) return;
                 Context.RaiseOnProgress(Context.AllLines.Count);
                 // RESO goes last, and a false result here means the finished event is never
                 // raised.

@@ -139,7 +139,7 @@ namespace TransferXENAXData.Transfer.States
         /// Cuts the area named Bereich out of the application JSON. Every cut relies on the fixed
         /// order of the areas in App.
         /// </summary>
-        protected string encryptPaket(string Bereich, bool mitBereichName, string App)
+        protected string cutSection(string Bereich, bool mitBereichName, string App)
         {
             // "[]" is returned when the area is missing. IndexOf > 0 also treats a match at index
             // 0 as missing.

@@ -146,7 +146,7 @@ namespace TransferXENAXData.Transfer.States
         /// past position 0, except for the program parts, which always go through
         /// program_list_generator.
         /// </summary>
-        protected string encryptPaket(string Bereich, bool mitBereichName, string App)
+        protected string cutSection(string Bereich, bool mitBereichName, string App)
         {
             string Data = "[]";
             if (App.IndexOf(Bereich) > 0 || Bereich.Contains("program"))
