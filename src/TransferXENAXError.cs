@@ -179,7 +179,7 @@ namespace TransferXENAXData
             // Codes are offset by 84, so FirstEntryError (84) maps to index 0 and CanceledByUser
             // (99) to index 15. Any code outside 84 to 99, including LastEntryError (100), throws
             // IndexOutOfRangeException.
-            this.ErrorMessage = ErrorInternMessageString[errorCode - 84];
+            this.ErrorMessage = ErrorInternMessageString[errorCode - (int)ErrorNr.FirstEntryError];
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace TransferXENAXData
             else
             {
                 // Same 84 offset as the single-argument constructor, with the same 84 to 99 range.
-                this.ErrorMessage = ErrorInternMessageString[errorCode - 84];
+                this.ErrorMessage = ErrorInternMessageString[errorCode - (int)ErrorNr.FirstEntryError];
             }
 
             this.ErrorCode = errorCode;

@@ -739,7 +739,7 @@ namespace TransferXENAXData.Transfer
                     {
                         // 94 is GetResponseError. After raising it, the code still goes on to the
                         // '>' loop.
-                        this.RaiseOnError(new TransferXENAXError(94));
+                        this.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.GetResponseError));
                     }
                 }
                 else
@@ -825,8 +825,8 @@ namespace TransferXENAXData.Transfer
                 // Handlers are called when the code is higher than the last one and below 100,
                 // when it is below 84 (controller or socket codes), or when this is the first
                 // error. A repeated or lower internal code is not reported again.
-                if ((oldError.ErrorCode < error.ErrorCode && error.ErrorCode < 100)
-                    || error.ErrorCode < 84 || oldError.ErrorCode == (int)TransferXENAXError.ErrorNr.FirstEntryError)
+                if ((oldError.ErrorCode < error.ErrorCode && error.ErrorCode < (int)TransferXENAXError.ErrorNr.LastEntryError)
+                    || error.ErrorCode < (int)TransferXENAXError.ErrorNr.FirstEntryError || oldError.ErrorCode == (int)TransferXENAXError.ErrorNr.FirstEntryError)
                 {
                     this.errorHandler.Invoke(this, error);
                 }

@@ -36,7 +36,7 @@ namespace TransferXENAXData.Transfer
         #region private attributes
 
         // To printout errors.
-        private TransferXENAXError oldError = new TransferXENAXError(84);
+        private TransferXENAXError oldError = new TransferXENAXError((int)TransferXENAXError.ErrorNr.FirstEntryError);
         // To save the actual state.
         protected ITransferState state;
         // To save the state before. Use this to 'jump back' to a previous state.
@@ -449,7 +449,7 @@ namespace TransferXENAXData.Transfer
                     {
                         // If no bytes follow the 'R', an error with code 94 is raised and the code
                         // below still reads until '>'.
-                        RaiseOnError(new TransferXENAXError(94));
+                        RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.GetResponseError));
                     }
                 }
                 else
@@ -509,7 +509,7 @@ namespace TransferXENAXData.Transfer
         /// </summary>
         private void OnExecption(Exception ex) {
 
-            int errorCode = 94;
+            int errorCode = (int)TransferXENAXError.ErrorNr.GetResponseError;
             string message;
 
             if ( ex.InnerException is SocketException ) {
@@ -541,7 +541,7 @@ namespace TransferXENAXData.Transfer
                 // below 84, or when the last one is still 84. For example, after 96 a new 85 is
                 // held back, and a socket code such as 10054 only passes while the last code is
                 // still 84.
-                if ((oldError.ErrorCode < error.ErrorCode && error.ErrorCode < 100) || error.ErrorCode < 84 || oldError.ErrorCode == 84)
+                if ((oldError.ErrorCode < error.ErrorCode && error.ErrorCode < (int)TransferXENAXError.ErrorNr.LastEntryError) || error.ErrorCode < (int)TransferXENAXError.ErrorNr.FirstEntryError || oldError.ErrorCode == (int)TransferXENAXError.ErrorNr.FirstEntryError)
                 {
                     OnError(this, error);
                 }
@@ -610,7 +610,7 @@ namespace TransferXENAXData.Transfer
             // reported as an error and leaves WasStarted false, so Start can be called again.
             if (data == null || data[0] == null)
             {
-                RaiseOnError(new TransferXENAXError(95));
+                RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.PathIsNull));
             }
             else 
             { 

@@ -55,7 +55,7 @@ namespace TransferXENAXData.Transfer.States
         public virtual void OnCancel()
         {
             cancelPending = true;
-            Context.RaiseOnError(new TransferXENAXError(99));
+            Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.CanceledByUser));
             Context.SetState(new Closed());
         }
 

@@ -39,7 +39,7 @@ namespace TransferXENAXData.Transfer.States
 
             cancelPending = true;
             // The cancel is reported first; Closed then disposes the transfer and stops the timer.
-            Context.RaiseOnError(new TransferXENAXError( 99 ));
+            Context.RaiseOnError(new TransferXENAXError( (int)TransferXENAXError.ErrorNr.CanceledByUser ));
             Context.SetState(new Closed());
         }
 

@@ -38,7 +38,7 @@ namespace TransferXENAXData.Transfer.States
                 }
                 else
                 {
-                    Context.RaiseOnError(new TransferXENAXError(86));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.OverSerialNotSupported));
                     Context.SetState(new Closed());
                 }
             }
@@ -48,7 +48,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(85));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownPlatform));
                 Context.SetState(new Closed());
             }
         }
@@ -57,7 +57,7 @@ namespace TransferXENAXData.Transfer.States
 		{
 			if (timer.IsTimeout())
 			{
-				Context.RaiseOnError(new TransferXENAXError(96));
+				Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
 			}
 		}

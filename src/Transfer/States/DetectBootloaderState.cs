@@ -59,7 +59,7 @@ namespace TransferXENAXData.Transfer.States
                 }
                 else
                 {
-                    Context.RaiseOnError(new TransferXENAXError(86));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.OverSerialNotSupported));
                     Context.SetState(new Closed());
                 }
             }
@@ -67,7 +67,7 @@ namespace TransferXENAXData.Transfer.States
                 Context.SetState(new DownloadStateFW75());
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(85)); //DetectBootloaderStatus failed       
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownPlatform)); //DetectBootloaderStatus failed       
                 Context.SetState(new Closed());
             }
         }
@@ -79,7 +79,7 @@ namespace TransferXENAXData.Transfer.States
 
             if (timer.IsTimeout()) {
 
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }

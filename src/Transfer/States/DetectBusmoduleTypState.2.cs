@@ -36,7 +36,7 @@ namespace TransferXENAXData.Transfer.States
             else
             {
                 //Error
-                Context.RaiseOnError(new TransferXENAXError(97));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.CommandNotSupported));
                 Context.SetState(new Closed());
                 return;
             }
@@ -51,7 +51,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(90));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError));
                 Context.SetState(new Closed());
             }   
         }
@@ -60,7 +60,7 @@ namespace TransferXENAXData.Transfer.States
 		{
 			if (timer.IsTimeout())
 			{
-				Context.RaiseOnError(new TransferXENAXError(96));
+				Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
 				Context.SetState(new Closed());
 			}
 		}

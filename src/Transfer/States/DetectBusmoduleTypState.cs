@@ -49,7 +49,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(97));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.CommandNotSupported));
                 Context.SetState(new Closed());
                 return;
             }            
@@ -66,7 +66,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(90)); // Failed detecting busid
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError)); // Failed detecting busid
                 Context.SetState(new Closed());
             }
         }
@@ -78,7 +78,7 @@ namespace TransferXENAXData.Transfer.States
 
             if (timer.IsTimeout()) {
 
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }

@@ -64,7 +64,7 @@ namespace TransferXENAXData.Transfer.States
                         else
                         {
                             //Restart on serial not possible
-                            Context.RaiseOnError(new TransferXENAXError(86));
+                            Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.OverSerialNotSupported));
                             Context.SetState(new Closed());
                         }
                     }
@@ -92,14 +92,14 @@ namespace TransferXENAXData.Transfer.States
                     }
                     else
                     {
-                        Context.RaiseOnError(new TransferXENAXError(85));
+                        Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownPlatform));
                         Context.SetState(new Closed());
                     }
                 }
                 else
                 {
                     // Error 89 means the reply had fewer than two non-empty lines.
-                    Context.RaiseOnError(new TransferXENAXError(89));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.WrongState));
                     Context.SetState(new Closed());
                 }
             }
@@ -109,7 +109,7 @@ namespace TransferXENAXData.Transfer.States
         {
             if (timer.IsTimeout())
             {
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }

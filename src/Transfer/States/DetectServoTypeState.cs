@@ -67,7 +67,7 @@ namespace TransferXENAXData.Transfer.States
                             }
                             else
                             {
-                                Context.RaiseOnError(new TransferXENAXError(86));
+                                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.OverSerialNotSupported));
                                 Context.SetState(new Closed());
                             }
                         }
@@ -95,14 +95,14 @@ namespace TransferXENAXData.Transfer.States
                         }
                         else
                         {
-                            Context.RaiseOnError(new TransferXENAXError(85));
+                            Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownPlatform));
                             Context.SetState(new Closed());
                         }
                     }
                     else
                     {
                         // A reply with fewer than two non-empty lines is treated as no response.
-                        Context.RaiseOnError(new TransferXENAXError(89));
+                        Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.WrongState));
                         Context.SetState(new Closed());
                     }
                     break;
@@ -114,7 +114,7 @@ namespace TransferXENAXData.Transfer.States
             // Fires only if no branch above stopped the timer within 5 s.
             if (timer.IsTimeout())
             {
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }

@@ -25,7 +25,7 @@ namespace TransferXENAXData.Transfer.States
                     }
                     catch (IOException ex)
                     {
-                        int errIdx = 91;
+                        int errIdx = (int)TransferXENAXError.ErrorNr.SendDataError;
                         String errMsg = null;
                         if (ex.InnerException is System.Net.Sockets.SocketException)
                         {

@@ -27,7 +27,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (global::System.IO.IOException ex)
             {
-                int code = 91;
+                int code = (int)TransferXENAXError.ErrorNr.SendDataError;
                 string message;
                 if (ex.InnerException is global::System.Net.Sockets.SocketException)
                 {

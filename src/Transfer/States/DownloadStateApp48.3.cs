@@ -21,7 +21,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }
@@ -135,7 +135,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else if (cmd.Contains("?")) 
             {
-                Context.RaiseOnError(new TransferXENAXError(97));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.CommandNotSupported));
                 Context.SetState(new Closed());
                 return;
             }
@@ -151,7 +151,7 @@ namespace TransferXENAXData.Transfer.States
                 // "F:1A" gives 26.
                 if (!Int32.TryParse(cmd.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out ErrorCode))
                 {
-                    Context.RaiseOnError(new TransferXENAXError(90));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError));
                 }
                 else
                 {
@@ -161,7 +161,7 @@ namespace TransferXENAXData.Transfer.States
                 return;
             }
             // Any other reply is reported as 98 and ends the transfer.
-            Context.RaiseOnError(new TransferXENAXError(98));
+            Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
             Context.SetState(new Closed());
             return;
        }

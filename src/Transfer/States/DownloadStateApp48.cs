@@ -22,7 +22,7 @@ namespace TransferXENAXData.Transfer.States
                 OnCommand("Ready");
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }
@@ -82,7 +82,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else if (cmd.Contains("?"))
             {
-                Context.RaiseOnError(new TransferXENAXError(97));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.CommandNotSupported));
                 Context.SetState(new Closed());
             }
             else if (cmd.Contains("F:00"))
@@ -96,7 +96,7 @@ namespace TransferXENAXData.Transfer.States
                 // reported as WebException.
                 if (!Int32.TryParse(cmd.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out code))
                 {
-                    Context.RaiseOnError(new TransferXENAXError(90));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError));
                 }
                 else
                 {
@@ -106,7 +106,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(98));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
                 Context.SetState(new Closed());
             }
         }

@@ -76,7 +76,7 @@ namespace TransferXENAXData.Transfer.States
                 int errorCode;
                 if (!int.TryParse(cmd.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out errorCode))
                 {
-                    Context.RaiseOnError(new TransferXENAXError(90));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError));
                 }
                 else
                 {
@@ -87,7 +87,7 @@ namespace TransferXENAXData.Transfer.States
 
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(98));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
                 Context.SetState(new Closed());
             }
         }

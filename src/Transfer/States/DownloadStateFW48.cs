@@ -93,7 +93,7 @@ namespace TransferXENAXData.Transfer.States
                     {
                         if (!Int32.TryParse(cmd.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out code))
                         {
-                            Context.RaiseOnError(new TransferXENAXError(90));
+                            Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError));
                         }
                         else
                         {
@@ -103,7 +103,7 @@ namespace TransferXENAXData.Transfer.States
                     }
                     else
                     {
-                        Context.RaiseOnError(new TransferXENAXError(98));
+                        Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
                         Context.SetState(new Closed());
                     }
                     break;

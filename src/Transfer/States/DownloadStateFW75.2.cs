@@ -41,7 +41,7 @@ namespace TransferXENAXData.Transfer.States
                 // Parses the two hex digits after "F:"; unparseable codes map to error 90.
                 if (!int.TryParse(cmd.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out errorCode))
                 {
-                    Context.RaiseOnError(new TransferXENAXError(90));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError));
                 }
                 else
                 {
@@ -51,7 +51,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(98));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
                 Context.SetState(new Closed());
             }
         }

@@ -55,7 +55,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else if (cmd.Contains("?"))
             {
-                Context.RaiseOnError(new TransferXENAXError(97));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.CommandNotSupported));
                 Context.SetState (new Closed());
             }
             else if (cmd.Contains("F:00"))
@@ -72,7 +72,7 @@ namespace TransferXENAXData.Transfer.States
                     CultureInfo.CurrentCulture,
                     out errorCode))
                 {
-                    Context.RaiseOnError (new TransferXENAXError (90));
+                    Context.RaiseOnError (new TransferXENAXError ((int)TransferXENAXError.ErrorNr.ParseError));
                 }
                 else
                 {
@@ -82,7 +82,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(98));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
                 Context.SetState(new Closed());
             }
 
@@ -95,7 +95,7 @@ namespace TransferXENAXData.Transfer.States
         {
             if (timer.IsTimeout())
             {
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState (new Closed());
             }
         }

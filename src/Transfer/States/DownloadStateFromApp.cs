@@ -55,7 +55,7 @@ namespace TransferXENAXData.Transfer.States
                     }
                     else if (cmd.Contains("?"))
                     {
-                        Context.RaiseOnError(new TransferXENAXError(97));
+                        Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.CommandNotSupported));
                         Context.SetState(new Closed());
                     }
                     else if (cmd.Contains("F:00"))
@@ -67,7 +67,7 @@ namespace TransferXENAXData.Transfer.States
                     {
                         if (!Int32.TryParse(cmd.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out code))
                         {
-                            Context.RaiseOnError(new TransferXENAXError(90));
+                            Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError));
                         }
                         else
                         {
@@ -77,7 +77,7 @@ namespace TransferXENAXData.Transfer.States
                     }
                     else
                     {
-                        Context.RaiseOnError(new TransferXENAXError(98));
+                        Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
                         Context.SetState(new Closed());
                     }
                     break;
@@ -88,7 +88,7 @@ namespace TransferXENAXData.Transfer.States
         {
             if (timer.IsTimeout())
             {
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }

@@ -76,7 +76,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (WebException ex)
             {
-                Context.RaiseOnError(new TransferXENAXError(90, ex.Message));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError, ex.Message));
                 Context.SetState(new Closed());
                 return false;
             }
@@ -129,7 +129,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (WebException ex)
             {
-                Context.RaiseOnError(new TransferXENAXError(90, ex.Message));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError, ex.Message));
                 Context.SetState(new Closed());
             }
             return false;
@@ -381,7 +381,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (IOException ex)
             {
-                int errIdx = 91;
+                int errIdx = (int)TransferXENAXError.ErrorNr.SendDataError;
                 String errMsg = null;
                 if (ex.InnerException is System.Net.Sockets.SocketException)
                 {

@@ -61,7 +61,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (WebException wex)
             {
-                Context.RaiseOnError(new TransferXENAXError(90, wex.Message));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError, wex.Message));
                 Context.SetState(new Closed());
                 return false;
             }
@@ -97,7 +97,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (WebException wex)
             {
-                Context.RaiseOnError(new TransferXENAXError(90, wex.Message));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError, wex.Message));
                 Context.SetState(new Closed());
                 return false;
             }
@@ -131,7 +131,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (WebException wex)
             {
-                Context.RaiseOnError(new TransferXENAXError(90, wex.Message));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError, wex.Message));
                 Context.SetState(new Closed());
                 return false;
             }
@@ -414,7 +414,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch (global::System.IO.IOException ex)
             {
-                int code = 91;
+                int code = (int)TransferXENAXError.ErrorNr.SendDataError;
                 string message;
                 if (ex.InnerException is global::System.Net.Sockets.SocketException)
                 {

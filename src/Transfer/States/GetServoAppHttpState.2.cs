@@ -17,7 +17,7 @@ namespace TransferXENAXData.Transfer.States
                 // On an unreachable controller, adds "n/a" so the caller still gets an entry.
                 if (Context.AllFiles != null && Context.AllFiles[0] != null)
                     Context.AllFiles[0].Add("n/a");
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }
@@ -30,7 +30,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(98));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
                 Context.SetState(new Closed());
             }
             // Reached on the error branch as well, so an unexpected command also raises OnFinished

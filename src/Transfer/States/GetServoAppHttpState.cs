@@ -19,7 +19,7 @@ namespace TransferXENAXData.Transfer.States
             {
                 if (Context.AllFiles != null && Context.AllFiles[0] != null)
                     Context.AllFiles[0].Add("n/a");
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }
@@ -34,7 +34,7 @@ namespace TransferXENAXData.Transfer.States
             }
             else
             {
-                Context.RaiseOnError(new TransferXENAXError(98));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.UnkownCommand));
                 Context.SetState(new Closed());
             }
 

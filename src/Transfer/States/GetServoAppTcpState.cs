@@ -74,7 +74,7 @@ namespace TransferXENAXData.Transfer.States
         {
             if (timer.IsTimeout())
             {
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }

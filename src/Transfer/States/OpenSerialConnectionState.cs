@@ -22,7 +22,7 @@ namespace TransferXENAXData.Transfer.States
             }
             catch(Exception e)
             {
-                Context.RaiseOnError(new TransferXENAXError(87, e.Message));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.SerialPortError, e.Message));
                 Context.SetState(new Closed());
                 return;
             }

@@ -40,7 +40,7 @@ namespace TransferXENAXData.Transfer.States
             {
                 if (!tcp_open())
                 {
-                    Context.RaiseOnError(new TransferXENAXError(92));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.SocketOpenFail));
                     Context.SetState(new Closed());
                     return;
                 }
@@ -55,7 +55,7 @@ namespace TransferXENAXData.Transfer.States
                 {
                    Context.AllFiles[0].Add("n/a");
                 }
-                Context.RaiseOnError(new TransferXENAXError(93, e.Message));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.SocketException, e.Message));
                 Context.SetState(new Closed());
                 return;
             }

@@ -14,14 +14,14 @@ namespace TransferXENAXData.Transfer.States
             {
                 if (!tcp_open())
                 {
-                    Context.RaiseOnError(new TransferXENAXError(92));
+                    Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.SocketOpenFail));
                     Context.SetState(new Closed());
                     return;
                 }                
             }
             catch (Exception e)
             {
-                Context.RaiseOnError(new TransferXENAXError(93, e.Message));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.SocketException, e.Message));
                 Context.SetState(new Closed());
                 return;
             }

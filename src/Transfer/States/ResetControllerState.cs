@@ -31,7 +31,7 @@ namespace TransferXENAXData.Transfer.States
             if (pingXenax(20))
                 Context.RaiseOnFinished();
             else
-                Context.RaiseOnError (new TransferXENAXError (96));
+                Context.RaiseOnError (new TransferXENAXError ((int)TransferXENAXError.ErrorNr.TimeOut));
 
             Context.SetState(new Closed());          
         }
@@ -41,7 +41,7 @@ namespace TransferXENAXData.Transfer.States
             if (timer.IsTimeout())
             {
                 base.OnTimer();
-                Context.RaiseOnError(new TransferXENAXError(96));
+                Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.TimeOut));
                 Context.SetState(new Closed());
             }
         }
