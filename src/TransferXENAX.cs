@@ -50,8 +50,8 @@ namespace TransferXENAXData
             }
             // A string shorter than three characters throws from Substring, and the comparison is
             // case-sensitive, so com3 is rejected.
-            string text = cPort.Substring(0, 3);
-            if (!text.Equals("COM"))
+            string prefix = cPort.Substring(0, 3);
+            if (!prefix.Equals("COM"))
             {
                 throw new ArgumentException("Parameter cPort don't starts with COM", cPort);
             }

@@ -220,22 +220,19 @@ namespace TransferXENAXData.Data
             //Setup params
             foreach (string param in setupParams)
             {
-                string pName = param;
-                setup[pName] = GetIntAfterKey(fromXenax, "\"" + pName + "\"");
+                setup[param] = GetIntAfterKey(fromXenax, "\"" + param + "\"");
             }
 
             //Home params
             foreach (string param in homeParams)
             {
-                string pName = param;
-                home[pName] = GetIntAfterKey(fromXenax, "\"" + pName + "\"");
+                home[param] = GetIntAfterKey(fromXenax, "\"" + param + "\"");
             }
 
             //Motion params
             foreach (string param in motionParams)
             {
-                string pName = param;
-                motion[pName] = GetIntAfterKey(fromXenax, "\"" + pName + "\"");
+                motion[param] = GetIntAfterKey(fromXenax, "\"" + param + "\"");
             }
 
             //Map input functions
@@ -355,8 +352,7 @@ namespace TransferXENAXData.Data
             }
 
             //Create drive iforce list
-            string driveIForceString;
-            driveIForceString = GetStringAfter(fromXenax, "\"drive_iforce_list\"", 0);
+            string driveIForceString = GetStringAfter(fromXenax, "\"drive_iforce_list\"", 0);
             for (int i = 0; driveIForceString.IndexOf("nbr") != -1 && i <= 10; i++)
             {
                 //trim line of processed data
@@ -378,8 +374,7 @@ namespace TransferXENAXData.Data
             }
 
             //Create sector iforce list
-            string sectorIForceString;
-            sectorIForceString = GetStringAfter(fromXenax, "\"sector_iforce_list\"", 0);
+            string sectorIForceString = GetStringAfter(fromXenax, "\"sector_iforce_list\"", 0);
             for (int i = 0; sectorIForceString.IndexOf("nbr") != -1 && i <= 10; i++)
             {
                 sectorIForceString = GetStringAfter(sectorIForceString, "\"nbr\"", 1);
@@ -419,32 +414,28 @@ namespace TransferXENAXData.Data
             OpenJsonObject();
             WriteInteger("progmapping", progmapping);
             OpenJsonObject("setup");
-            foreach (string setupParam in setup.Keys)
+            foreach (string param in setup.Keys)
             {
-                string param = setupParam;
                 // Compared by value, so a last key that matches an earlier one would drop that
                 // earlier comma too.
                 WriteInteger(param, setup[param], param == setup.Keys.Last());
             }
             CloseJsonObject();
             OpenJsonObject("home");
-            foreach (string homeParam in home.Keys)
+            foreach (string param in home.Keys)
             {
-                string param = homeParam;
                 WriteInteger(param, home[param], param == home.Keys.Last());
             }
             CloseJsonObject();
             OpenJsonObject("motion");
-            foreach (string motionParam in motion.Keys)
+            foreach (string param in motion.Keys)
             {
-                string param = motionParam;
                 WriteInteger(param, motion[param], param == motion.Keys.Last());
             }
             CloseJsonObject();
             OpenJsonArray("input_function_list");
-            foreach (IOFunction inp in inputFunctionList)
+            foreach (IOFunction input in inputFunctionList)
             {
-                IOFunction input = inp;
                 OpenJsonObject();
                 WriteString("code", input.Code);
                 WriteInteger("parameter", input.Parameter);
@@ -454,9 +445,8 @@ namespace TransferXENAXData.Data
             }
             CloseJsonArray();
             OpenJsonArray("output_function_list");
-            foreach (IOFunction outp in outputFunctionList)
+            foreach (IOFunction output in outputFunctionList)
             {
-                IOFunction output = outp;
                 OpenJsonObject();
                 WriteString("code", output.Code);
                 WriteInteger("parameter", output.Parameter);
@@ -466,22 +456,19 @@ namespace TransferXENAXData.Data
             }
             CloseJsonArray();
             OpenJsonArray("profile_list", profileList.Count == 0);
-            foreach (Profile proflist in profileList)
+            foreach (Profile profile in profileList)
             {
-                Profile profile = proflist;
                 OpenJsonObject();
                 WriteInteger("profile_nbr", profile.ProfileNbr);
                 WriteInteger("start_position", profile.StartPosition);
                 WriteInteger("s_curve", profile.SCurve);
                 WriteInteger("active_segments", profile.ActiveSegments);
                 OpenJsonArray("profile_segments");
-                foreach (Dictionary<string, int> oseg in profile.ProfileSegments)
+                foreach (Dictionary<string, int> segment in profile.ProfileSegments)
                 {
-                    Dictionary<string, int> segment = oseg;
                     OpenJsonObject();
-                    foreach (string s in segment.Keys)
+                    foreach (string seg in segment.Keys)
                     {
-                        string seg = s;
                         WriteInteger(seg, segment[seg], seg == segment.Keys.Last());
                     }
                     CloseJsonObject(segment == profile.ProfileSegments.Last());
@@ -492,13 +479,11 @@ namespace TransferXENAXData.Data
             }
             CloseJsonArray(false, profileList.Count == 0);
             OpenJsonArray("index_list", indexList.Count == 0);
-            foreach (Dictionary<string, int> oind in indexList)
+            foreach (Dictionary<string, int> ind in indexList)
             {
-                Dictionary<string, int> ind = oind;
                 OpenJsonObject();
-                foreach (string indParam in ind.Keys)
+                foreach (string param in ind.Keys)
                 {
-                    string param = indParam;
                     WriteInteger(param, ind[param], param == ind.Keys.Last());
                 }
                 CloseJsonObject(ind == indexList.Last());
@@ -510,9 +495,8 @@ namespace TransferXENAXData.Data
                 OpenJsonObject();
                 WriteInteger("program_nbr", key);
                 OpenJsonArray("program_lines");
-                foreach (ProgramLine progrline in programList[key])
+                foreach (ProgramLine line in programList[key])
                 {
-                    ProgramLine line = progrline;
                     OpenJsonObject();
                     WriteInteger("line_nbr", line.LineNbr);
                     WriteString("code", line.Code);
@@ -528,14 +512,12 @@ namespace TransferXENAXData.Data
             }
             CloseJsonArray(false, programList.Count == 0);
             OpenJsonArray("drive_iforce_list", driveIForceList.Count == 0);
-            foreach (Dictionary<string, int> osen in driveIForceList)
+            foreach (Dictionary<string, int> driveIForce in driveIForceList)
             {
-                Dictionary<string, int> driveIForce = osen;
                 OpenJsonObject();
                 foreach (string iforce in driveIForce.Keys)
                 {
-                    string sen = iforce;
-                    WriteInteger(sen, driveIForce[sen], sen == driveIForce.Keys.Last());
+                    WriteInteger(iforce, driveIForce[iforce], iforce == driveIForce.Keys.Last());
                 }
                 CloseJsonObject(driveIForce == driveIForceList.Last());
             }

@@ -62,8 +62,8 @@ namespace TransferXENAXData.Data
                 {
                     // Splitting on both CR and LF turns a CRLF pair into an empty entry, which the
                     // filter below drops together with real blank lines.
-                    List<string> list2 = streamReader.ReadToEnd().Split('\n', '\r').ToList();
-                    foreach (string item in list2)
+                    List<string> lines = streamReader.ReadToEnd().Split('\n', '\r').ToList();
+                    foreach (string item in lines)
                         if (item != "") list.Add(item);
                 }
             }
@@ -81,9 +81,9 @@ namespace TransferXENAXData.Data
             {
                 // Only backslash counts as a separator, so a bare file name gives an empty folder
                 // and no directory is created.
-                string[] array = filePath.Split('\\');
-                string text = string.Join("\\", array, 0, array.Length - 1);
-                if (!Directory.Exists(text) && text.Length > 0) Directory.CreateDirectory(text);
+                string[] parts = filePath.Split('\\');
+                string folder = string.Join("\\", parts, 0, parts.Length - 1);
+                if (!Directory.Exists(folder) && folder.Length > 0) Directory.CreateDirectory(folder);
 
                 using (StreamWriter streamWriter = new StreamWriter(filePath))
                 {

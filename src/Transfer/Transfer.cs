@@ -260,25 +260,23 @@ namespace TransferXENAXData.Transfer
             // Before writing, up to 1024 bytes of pending input are read and discarded, followed
             // by a 20 ms pause, so leftover bytes are not taken as the reply to this command.
             byte[] dummy = new byte[1024];
-            int num = 0;
 
             try {
                 if (ConnectionStream != null) {
                     if (UseTcpConnection) {
                         NetworkStream tempSr = ConnectionStream as NetworkStream;
                         if (tempSr.DataAvailable) {
-                            num = ConnectionStream.Read(dummy, 0, dummy.Length);
+                            ConnectionStream.Read(dummy, 0, dummy.Length);
                             Thread.Sleep(20);
                         }
                     }
                     else {
                         if (SerialConnection.BytesToRead > 0) {
-                            num = ConnectionStream.Read(dummy, 0, dummy.Length);
+                            ConnectionStream.Read(dummy, 0, dummy.Length);
                             Thread.Sleep(20);
                         }
                     }
                     
-                    sendBuffer = new byte[32];
                     // The command goes out as ASCII followed by a carriage return; for example
                     // "VERB" is sent as five bytes.
                     sendBuffer = Encoding.ASCII.GetBytes(cmd + "\r");

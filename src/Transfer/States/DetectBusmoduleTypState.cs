@@ -35,7 +35,7 @@ namespace TransferXENAXData.Transfer.States
             base.OnCommand(cmd);
             Int32 busID = 0;
             int lines = 0, wait = 0;
-            String insert = string.Empty; 
+            String busIDText = string.Empty; 
             // Splitting on CR and LF with empty entries removed gives one entry per reply line,
             // with no empty entries between CRLF pairs.
             string[] words = cmd.Split(new string[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
@@ -45,7 +45,7 @@ namespace TransferXENAXData.Transfer.States
                 // Needs at least three lines and a third line of at least 16 characters; for
                 // example, in "Bus-Module:   0A" the 11-character label plus three spaces puts
                 // "0A" at index 14.
-                insert = words[2].Substring(14, 2);
+                busIDText = words[2].Substring(14, 2);
             }
             else
             {
@@ -55,9 +55,9 @@ namespace TransferXENAXData.Transfer.States
             }            
 
             // Ids are hex-numbers
-            if (Int32.TryParse(insert, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out busID))
+            if (Int32.TryParse(busIDText, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out busID))
             {
-                // insert was parsed as hex, so "0A" gives 10; text such as "XY" fails the parse
+                // busIDText was parsed as hex, so "0A" gives 10; text such as "XY" fails the parse
                 // and takes the error branch below.
                 getLinesAndWaitTime(busID, out lines, out wait);
                 Context.LineCount = lines;

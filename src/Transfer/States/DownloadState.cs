@@ -31,9 +31,9 @@ namespace TransferXENAXData.Transfer.States
                 string message;
                 if (ex.InnerException is global::System.Net.Sockets.SocketException)
                 {
-                    var ex2 = (global::System.Net.Sockets.SocketException)ex.InnerException;
-                    code = ex2.ErrorCode;
-                    message = ex2.Message;
+                    var se = (global::System.Net.Sockets.SocketException)ex.InnerException;
+                    code = se.ErrorCode;
+                    message = se.Message;
                 }
                 else
                 {
@@ -54,7 +54,6 @@ namespace TransferXENAXData.Transfer.States
 
         private byte[] getNextBlock(int lines)
         {
-            byte[] result = null;
             List<byte> nextBlock = new List<byte>();
 
 
@@ -63,8 +62,8 @@ namespace TransferXENAXData.Transfer.States
                 if ((lineCount + index) < Context.AllLines.Count)
                 {
 
-                    byte[] abytes = System.Text.Encoding.UTF8.GetBytes(Context.AllLines[lineCount + index]);
-                    foreach (byte b in abytes)
+                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(Context.AllLines[lineCount + index]);
+                    foreach (byte b in bytes)
                     {
                         nextBlock.Add(b);
                     }
@@ -78,13 +77,11 @@ namespace TransferXENAXData.Transfer.States
                     // remained.
                     lineCount = lineCount + index;
                     lastBlock = true;
-                    result = nextBlock.ToArray();
-                    return result;
+                    return nextBlock.ToArray();
                 }
             }
             lineCount = lineCount + lines;
-            result = nextBlock.ToArray();
-            return result;
+            return nextBlock.ToArray();
         }
 
         /// <summary>

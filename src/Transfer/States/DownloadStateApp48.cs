@@ -45,7 +45,6 @@ namespace TransferXENAXData.Transfer.States
                 Application = Application.Replace(@"""code"":"" """, @"""code"":""    """);       //      geht 4 -> " "
 
                 string IPAddress = Context.TcpEndPoint.Address.ToString();
-                int Size = Context.AllLines.Count;
 
                 // Sections are posted in document order; the data ids match the HttpData members
                 // SetupHomeMotion to SectorIForce, with the two program parts on 0x9 and 0xA.

@@ -25,7 +25,6 @@ namespace TransferXENAXData.Transfer.States
 
         public override void OnCommand(string cmd)
         {
-            byte[] bytes = new byte[5000];
             Context.ConnectionStream.Flush();
             Context.ConnectionStream.Write(new byte[] { 7, 13, 10 }, 0, 3);
 
