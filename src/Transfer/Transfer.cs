@@ -77,8 +77,7 @@ namespace TransferXENAXData.Transfer
         /// </summary>
         public String StartCmd { get; set; }
         /// <summary>
-        /// Nof conversion-steps (toggle AA 55 FF) until last conversion step (toakk AA AA FF). 
-        /// This is the constant before the Loop.
+        /// Number of lines sent in one block.
         /// </summary>
         public int LineCount { get; set; }
         /// <summary>
@@ -86,7 +85,8 @@ namespace TransferXENAXData.Transfer
         /// </summary>
         public int WaitBeforeStart { get; set; }
         /// <summary>
-        /// Is set in DetectBusmoduleTypeState. Can be Tvi 36V5, Xvi 48V8 or Xvi 75V8S/L
+        /// Is set in DetectServoTypeState, or in DetectBootloaderState. Can be Tvi 36V5, Xvi 48V8,
+        /// Xvi 75V8S or Xvi 75V8
         /// </summary>
         public String ServoType { get; set; }
         /// <summary>

@@ -92,7 +92,7 @@ namespace TransferXENAXData.Transfer.States
             else if (cmd.StartsWith("F"))
             {
                 // Characters 2–3 are read as hex, so F:1A gives code 26; a non-hex pair is
-                // reported as WebException.
+                // reported as a parse error.
                 if (!Int32.TryParse(cmd.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out code))
                 {
                     Context.RaiseOnError(new TransferXENAXError((int)TransferXENAXError.ErrorNr.ParseError));

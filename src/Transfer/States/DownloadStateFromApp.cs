@@ -1,7 +1,7 @@
 /*
  * Uploads an application over a serial or TCP stream. It sends Context.StartCmd, waits up to 15 s
  * for Ready, then pushes every block of Context.AllLines without waiting for acknowledgements. The
- * device's final reply comes back through OnCommand: ? means finished without a CRC check, F:00
+ * device's final reply comes back through OnCommand: ? means the command is not supported, F:00
  * means success, and any other F code is an error. OnTimer must be polled for the timeout, and the
  * timer is stopped once the prompt or Ready arrives.
  */

@@ -3,8 +3,8 @@ using System;
 namespace TransferXENAXData.Transfer.States
 {
     /// <summary>
-    /// Reconnects with the same checks as the base state but skips the ping delay and load-type
-    /// dispatch, always going on to bootloader detection.
+    /// Reconnects with the same checks as the base state but skips the pause after connecting and
+    /// the load-type dispatch, always going on to bootloader detection.
     /// </summary>
     internal class ReOpenTcpConnection : OpenTCPConnectionState
     {

@@ -3,7 +3,7 @@ using System.IO.Ports;
 namespace TransferXENAXData.Transfer.States
 {
     /// <summary>
-    /// Starts the ACK-driven application download directly, without opening a connection in this
+    /// Starts the HTTP application upload directly, without opening a connection in this
     /// state.
     /// </summary>
     internal class StartLoadApp48 : BaseState
